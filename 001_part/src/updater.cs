@@ -69,7 +69,7 @@ internal static class Updater {
     /// </summary>
     static Release Parse(byte[] raw, string key) {
         if (raw.Length==0 || raw.Length>4096) throw new InvalidDataException("Manifesto invalido.");
-        Match m = Regex.Match(Encoding.ASCII.GetString(raw), @"\ASENKAI-UPDATE-3\nPRODUCAO\n([1-9][0-9]{0,8})\n([1-9][0-9]{0,8})\n([A-F0-9]{64})\n([A-Za-z0-9+/]+={0,2})\n\z", RegexOptions.CultureInvariant);
+        Match m = Regex.Match(Encoding.ASCII.GetString(raw), @"\AMIVARO-UPDATE-3\nPRODUCAO\n([1-9][0-9]{0,8})\n([1-9][0-9]{0,8})\n([A-F0-9]{64})\n([A-Za-z0-9+/]+={0,2})\n\z", RegexOptions.CultureInvariant);
         if(!m.Success) throw new InvalidDataException("Formato de manifesto invalido.");
         long len=long.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture); if(len>MaxIndex) throw new InvalidDataException("Indice muito grande.");
         // The signature is checked over a string rebuilt from the captured fields rather than over
