@@ -10,12 +10,12 @@ www=$(realpath -m "${1:-$state/www}")
 [ "$1" = stop ] && exit 0
 mkdir -p $state "$www"
 if [ ! -f $state/server.crt ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Local update CA" -keyout $state/ca.key -out $state/ca.crt 2>/dev/null
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Local update CA $(date +%s%N)" -keyout $state/ca.key -out $state/ca.crt 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=$host" -keyout $state/server.key -out $state/server.csr 2>/dev/null
   openssl x509 -req -in $state/server.csr -CA $state/ca.crt -CAkey $state/ca.key -CAcreateserial -days 3650 \
     -extfile <(printf 'subjectAltName=DNS:%s' $host) -out $state/server.crt 2>/dev/null
-  cert-sync --quiet $state/ca.crt
 fi
+cert-sync --quiet $state/ca.crt
 grep -q " $host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 cat > $state/nginx.conf <<CONF
 worker_processes 1;
