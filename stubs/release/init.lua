@@ -1,1 +1,1 @@
-ENC3
+ENC3 stand-in resource
