@@ -3,7 +3,7 @@
 # (default 1) on the update server stand-in, lays the install in build/install on first use and runs
 # the updater there. Run again with 2 to update that install. Needs root (nginx on port 443, /etc/hosts).
 set -e
-cd "$(dirname "$0")"; root=$PWD ver=${1:-1} rel=build/release
+cd "$(dirname "$0")"; ver=${1:-1} rel=build/release
 for p in 001_part 002_part stubs/client; do dotnet build -c Release -v q -nologo $p; done
 rm -rf $rel; mkdir -p build; cp -r stubs/release $rel
 cp 002_part/bin/Release/net48/MivaroLauncher.exe stubs/client/bin/Release/net48/otclient.exe $rel/
