@@ -4,11 +4,11 @@
 # the updater there. Run again with 2 to update that install. Needs root (nginx on port 443, /etc/hosts).
 set -e
 cd "$(dirname "$0")"; ver=${1:-1} rel=build/release
-for p in 001_part 002_part stubs/client; do dotnet build -c Release -v q -nologo $p; done
+for p in MivaroUpdater MivaroLauncher stubs/client; do dotnet build -c Release -v q -nologo $p; done
 rm -rf $rel; mkdir -p build; cp -r stubs/release $rel
-cp 002_part/bin/Release/net48/MivaroLauncher.exe stubs/client/bin/Release/net48/otclient.exe $rel/
+cp MivaroLauncher/bin/Release/net48/MivaroLauncher.exe stubs/client/bin/Release/net48/otclient.exe $rel/
 stubs/update-server/publish.sh $rel $ver
 stubs/update-server/serve.sh
-[ -f build/install/mivaro.current ] || stubs/install.sh build/install "" 001_part/bin/Release/net48
+[ -f build/install/mivaro.current ] || stubs/install.sh build/install "" MivaroUpdater/bin/Release/net48
 cd build/install
 if [ -n "$DISPLAY" ]; then mono MivaroUpdater.exe; else xvfb-run -a mono MivaroUpdater.exe; fi
