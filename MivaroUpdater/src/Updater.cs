@@ -142,7 +142,7 @@ internal static class Updater {
     /// is capped by the caller.
     /// </summary>
     static HttpWebResponse Response(string path, long limit) {
-        System.Net.ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
         HttpWebRequest req=(HttpWebRequest)WebRequest.Create(Endpoint+path); req.AllowAutoRedirect=false; req.Proxy=null; req.Timeout=20000; req.ReadWriteTimeout=20000;
         req.CachePolicy=new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
         var resp=(HttpWebResponse)req.GetResponse();
@@ -214,8 +214,8 @@ internal static class Updater {
         // A cached file at or beyond the full length is reused only if it is exactly complete and
         // valid; otherwise it is deleted and the download restarts.
         if(offset>=e.Length) { if(offset==e.Length && ValidFile(part,e)) return part; File.Delete(part); offset=0; }
-        System.Net.ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;
-        HttpWebRequest req=(HttpWebRequest)WebRequest.Create("https://update.launcher-host.example/obj-"+e.Hash+".bin"); req.AllowAutoRedirect=false; req.Proxy=null; req.Timeout=20000; req.ReadWriteTimeout=20000;
+        ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
+        HttpWebRequest req=(HttpWebRequest)WebRequest.Create(Endpoint+"obj-"+e.Hash+".bin"); req.AllowAutoRedirect=false; req.Proxy=null; req.Timeout=20000; req.ReadWriteTimeout=20000;
         req.CachePolicy=new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
         if(offset>0) { req.AddRange(offset); report("Retomando download... "+(offset*100/e.Length)+"%", (int)(offset*100/e.Length)); }
         using(HttpWebResponse resp=(HttpWebResponse)req.GetResponse()) {
@@ -400,7 +400,7 @@ internal static class Updater {
         string next=Generation(dir,name);
         // Checked again right before creating the new folder, because the folder may have changed
         // since the earlier check.
-        if((File.GetAttributes(Path.Combine(dir,"versions"))&FileAttributes.ReparsePoint)!=0) throw new InvalidDataException("Pasta de versoes redirecionada.");
+        if((File.GetAttributes(versions)&FileAttributes.ReparsePoint)!=0) throw new InvalidDataException("Pasta de versoes redirecionada.");
         Directory.CreateDirectory(next);
         bool success=false;
         try {
