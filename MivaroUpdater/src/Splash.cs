@@ -115,8 +115,7 @@ internal sealed class Splash : Form {
                 // With a 100 ms interval, the client starts on the first tick after 350 ms, which
                 // is about the fourth tick.
                 if (clock.ElapsedMilliseconds < 350) return;
-                string dir = activeDir;
-                game = Process.Start(new ProcessStartInfo(Path.Combine(dir, "MivaroLauncher.exe")) { WorkingDirectory = dir, UseShellExecute = false });
+                game = Process.Start(new ProcessStartInfo(Path.Combine(activeDir, "MivaroLauncher.exe")) { WorkingDirectory = activeDir, UseShellExecute = false });
                 if (game == null) throw new InvalidOperationException("Nao foi possivel abrir o cliente.");
                 return;
             }
