@@ -1,5 +1,5 @@
 /*
- * The update jobs (U3 to U7) through Updater.Run as Splash calls it, against the update server stand-in.
+ * Updates through Updater.Run as Splash calls it, against the update server stand-in.
  */
 using System;
 using System.Collections.Generic;
@@ -12,10 +12,10 @@ using Xunit;
 public class UpdateTests {
     [Fact]
     public void FreshInstallBuildsVerifiesAndSwitchesToANewFolder() {
-        string dir = Job.Installed(Job.Release(), 1), before = Job.Current(dir); var log = new List<string>();
-        string active = Job.Run(dir, log);
-        Assert.NotEqual(before, Job.Current(dir));
-        Assert.Equal(Path.Combine(dir, "versions", Job.Current(dir)), active);
+        string dir = Steps.Installed(Steps.Release(), 1), before = Steps.Current(dir); var log = new List<string>();
+        string active = Steps.Run(dir, log);
+        Assert.NotEqual(before, Steps.Current(dir));
+        Assert.Equal(Path.Combine(dir, "versions", Steps.Current(dir)), active);
         Assert.True(File.Exists(Path.Combine(active, "data.zip")) && File.Exists(Path.Combine(active, "otclient.exe")));
         Assert.Contains("Atualizacao: 5 recurso(s)", log);
         Assert.Equal("Versao 1 - Iniciando o jogo...", log.Last());
@@ -23,35 +23,35 @@ public class UpdateTests {
 
     [Fact]
     public void UpToDateInstallIsStartedAsItIs() {
-        string dir = Job.Installed(Job.Release(), 1), active = Job.Run(dir); var log = new List<string>();
-        Assert.Equal(active, Job.Run(dir, log));
-        Assert.Equal(2, Job.Versions(dir).Length);
+        string dir = Steps.Installed(Steps.Release(), 1), active = Steps.Run(dir); var log = new List<string>();
+        Assert.Equal(active, Steps.Run(dir, log));
+        Assert.Equal(2, Steps.Versions(dir).Length);
         Assert.DoesNotContain("Validando nova versao...", log);
         Assert.Equal("Versao 1 - Iniciando o jogo...", log.Last());
     }
 
     [Fact]
     public void NewerReleaseDownloadsOnlyWhatChangedAndPrunesTheRest() {
-        string dir = Job.Installed(Job.Release(), 1), first = Job.Run(dir); var log = new List<string>();
-        Job.Publish(Job.Release(changed: "data/things/860/Tibia.dat"), 2);
-        string next = Job.Run(dir, log);
+        string dir = Steps.Installed(Steps.Release(), 1), first = Steps.Run(dir); var log = new List<string>();
+        Steps.Publish(Steps.Release(changed: "data/things/860/Tibia.dat"), 2);
+        string next = Steps.Run(dir, log);
         Assert.StartsWith("v2-", Path.GetFileName(next));
         Assert.Equal(Path.GetFileName(first), File.ReadAllText(Path.Combine(dir, "mivaro.previous")));
         Assert.Contains("Atualizacao: 1 recurso(s)", log);
         Assert.True(File.Exists(Path.Combine(next, "mivaro.version")) && File.Exists(Path.Combine(next, "mivaro.index")));
         // The installer's folder is gone; the active and previous ones stay, and no .part is left.
-        Assert.Equal(2, Job.Versions(dir).Length);
+        Assert.Equal(2, Steps.Versions(dir).Length);
         Assert.Empty(Directory.GetFiles(Path.Combine(dir, "update-cache")));
     }
 
     [Fact]
     public void PartialDownloadIsResumedWithARange() {
-        string release = Job.Release(), dir = Job.Installed(release, 1); var log = new List<string>();
+        string release = Steps.Release(), dir = Steps.Installed(release, 1); var log = new List<string>();
         byte[] spr = File.ReadAllBytes(Path.Combine(release, "data/things/860/Tibia.spr"));
         string hash = Hash(spr), cache = Path.Combine(dir, "update-cache");
         Directory.CreateDirectory(cache);
         File.WriteAllBytes(Path.Combine(cache, hash + ".part"), spr.Take(1000).ToArray());
-        Job.Run(dir, log);
+        Steps.Run(dir, log);
         Assert.Contains(log, m => m.StartsWith("Retomando download... "));
         Assert.Contains(File.ReadLines("/var/tmp/update-server/access.log"), l => l.Contains("obj-" + hash + ".bin") && l.Contains(" 206 "));
     }
@@ -59,35 +59,35 @@ public class UpdateTests {
     [Fact]
     public void RefusedReleasesLeaveTheActiveVersionAlone() {
         // The version line changed after signing.
-        string dir = Job.Installed(Job.Release(), 1), manifest = Path.Combine(Job.Www, "manifest.txt");
+        string dir = Steps.Installed(Steps.Release(), 1), manifest = Path.Combine(Steps.Www, "manifest.txt");
         File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("PRODUCAO\n1\n", "PRODUCAO\n2\n"));
         Refused(dir, "Assinatura invalida.");
         // An older remote version.
-        dir = Job.Installed(Job.Release(), 2); Job.Publish(Job.Release(), 1);
+        dir = Steps.Installed(Steps.Release(), 2); Steps.Publish(Steps.Release(), 1);
         Refused(dir, "Versao anterior ou conflitante recusada.");
         // An index whose bytes differ from the signed hash.
-        dir = Job.Installed(Job.Release(), 1);
-        string index = Path.Combine(Job.Www, "index-" + File.ReadAllLines(manifest)[4] + ".txt");
+        dir = Steps.Installed(Steps.Release(), 1);
+        string index = Path.Combine(Steps.Www, "index-" + File.ReadAllLines(manifest)[4] + ".txt");
         File.WriteAllText(index, File.ReadAllText(index).Replace("MIVARO-INDEX-2", "MIVARO-INDEX-3"));
         Refused(dir, "SHA-256 do indice invalido.");
         // Missing required and unsafe names.
-        Refused(Job.Installed(Job.Release(drop: "init.lua", add: "data/extra.txt"), 1), "Recurso obrigatorio ausente: init.lua");
-        Refused(Job.Installed(Job.Release(add: "other/extra.txt"), 1), "Nome de recurso invalido.");
+        Refused(Steps.Installed(Steps.Release(drop: "init.lua", add: "data/extra.txt"), 1), "Recurso obrigatorio ausente: init.lua");
+        Refused(Steps.Installed(Steps.Release(add: "other/extra.txt"), 1), "Nome de recurso invalido.");
         // A failed download keeps the partial downloads of this index and drops the others.
-        string release = Job.Release(); dir = Job.Installed(release, 1);
+        string release = Steps.Release(); dir = Steps.Installed(release, 1);
         string cache = Path.Combine(dir, "update-cache"), kept = Hash(File.ReadAllBytes(Path.Combine(release, "init.lua"))) + ".part", stale = new string('A', 64) + ".part";
         Directory.CreateDirectory(cache); File.WriteAllText(Path.Combine(cache, kept), "ENC3"); File.WriteAllText(Path.Combine(cache, stale), "ENC3");
-        File.Delete(Path.Combine(Job.Www, "obj-" + Hash(File.ReadAllBytes(Path.Combine(release, "otclient.exe"))) + ".bin"));
+        File.Delete(Path.Combine(Steps.Www, "obj-" + Hash(File.ReadAllBytes(Path.Combine(release, "otclient.exe"))) + ".bin"));
         Refused(dir, "The remote server returned an error: (404) Not Found.");
         Assert.True(File.Exists(Path.Combine(cache, kept)));
         Assert.False(File.Exists(Path.Combine(cache, stale)));
     }
 
     static void Refused(string dir, string message) {
-        string current = Job.Current(dir); int versions = Job.Versions(dir).Length;
-        Assert.Equal(message, Assert.ThrowsAny<Exception>(() => Job.Run(dir)).Message);
-        Assert.Equal(current, Job.Current(dir));
-        Assert.Equal(versions, Job.Versions(dir).Length);
+        string current = Steps.Current(dir); int versions = Steps.Versions(dir).Length;
+        Assert.Equal(message, Assert.ThrowsAny<Exception>(() => Steps.Run(dir)).Message);
+        Assert.Equal(current, Steps.Current(dir));
+        Assert.Equal(versions, Steps.Versions(dir).Length);
     }
 
     static string Hash(byte[] b) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(b)).Replace("-", ""); }

@@ -10,13 +10,13 @@ using System.Linq;
 using Xunit;
 
 public sealed class Server {
-    public Server() { Job.Sh("stubs/update-server/serve.sh " + Job.Www); }
+    public Server() { Steps.Sh("stubs/update-server/serve.sh " + Steps.Www); }
 }
 
 [CollectionDefinition("server")]
 public sealed class ServerCollection : ICollectionFixture<Server> { }
 
-internal static class Job {
+internal static class Steps {
     internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory, Www = Path.Combine(Path.GetTempPath(), "mivaro-tests", "www");
     internal static readonly string Repo = Path.GetFullPath(Path.Combine(Bin, "../../../.."));
     static readonly string[] Files = { "init.lua", "data/things/860/Tibia.dat", "data/things/860/Tibia.spr", "data/images/clienticon.png", "modules/game_bot/mivaro_templates/a.cfg", "MivaroLauncher.exe", "otclient.exe", "libEGL.dll", "libGLESv2.dll", "d3dcompiler_47.dll" };
